@@ -254,6 +254,7 @@ namespace Garlavel
         {
             Exception retorno = null;
 
+            registro.atualizaCampos();
             string sql = string.Format("DELETE FROM {0} WHERE {1} = {2}", registro.GetNome(), registro.fKeyInfo.Name, formataValorChave(registro.fKeyInfo.GetValue(registro, null)));
 
             try

@@ -119,7 +119,7 @@ namespace Garlavel
                                    fManifesto.LicCNPJ,
                                    sNSNRec,
                                    comboEvento.SelectedIndex,
-                                   fManifesto.Justiticativa,
+                                   textoJustificativa.Text,
                                    out sDhResp,
                                    out sId,
                                    "", "", "", "");
@@ -259,6 +259,7 @@ namespace Garlavel
             this.botaoCancelar.OcxState = ((System.Windows.Forms.AxHost.State)(resources.GetObject("botaoCancelar.OcxState")));
             this.botaoCancelar.Size = new System.Drawing.Size(103, 21);
             this.botaoCancelar.TabIndex = 4;
+            this.botaoCancelar.Text = "Cancelar";
             this.botaoCancelar.ClickEvent += new System.EventHandler(this.botaoCancelar_ClickEvent);
             // 
             // botaoManifestar
@@ -269,6 +270,7 @@ namespace Garlavel
             this.botaoManifestar.OcxState = ((System.Windows.Forms.AxHost.State)(resources.GetObject("botaoManifestar.OcxState")));
             this.botaoManifestar.Size = new System.Drawing.Size(103, 21);
             this.botaoManifestar.TabIndex = 3;
+            this.botaoManifestar.Text = "Manifestar";
             this.botaoManifestar.ClickEvent += new System.EventHandler(this.botaoManifestar_ClickEvent);
             // 
             // comboEvento

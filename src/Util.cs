@@ -100,11 +100,10 @@ namespace Garlavel
             // example "2024-03-05T14:07:09-03:00", so that value always passes the TryParse check
             // in validation.
             dhEvento = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzzz");
-            // Validation runs with tpEvento forced to 0, so the justification rules for "operação
-            // não realizada" (tpEvento 3) are never checked here; the event type is checked only
-            // by the if-chain below.
+            // Validation checks the event type and, for "operação não realizada" (tpEvento 3), the
+            // justification.
             EnviaManDest_Valida_Parametros(siglaWS, tipoAmbiente, nomeCertificado, versao, out msgDados, out msgRetWS, out cStat, out msgResultado,
-                                           chaveNFe, CNPJAutor, dhEvento, 0, vJust, out nroProtocolo, out dhProtocolo, proxy, usuario,
+                                           chaveNFe, CNPJAutor, dhEvento, tpEvento, vJust, out nroProtocolo, out dhProtocolo, proxy, usuario,
                                            senha, licenca);
             if (cStat != 0)
                 return string.Empty;
