@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
 using Garlavel.Sefaz;
@@ -23,7 +25,7 @@ namespace Garlavel.Testes
         public const string Titular = "CN=EMPRESA TESTE LTDA:11222333000181, O=Manifesto Teste, C=BR";
         public const string CNPJ = "11222333000181";
 
-        private static readonly string fDados = Path.Combine(Path.GetDirectoryName(typeof(Ambiente).Assembly.Location), "dados");
+        private static readonly string fDados = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dados");
 
         private readonly Servidor fServidor;
 
@@ -39,16 +41,20 @@ namespace Garlavel.Testes
             fServidor = new Servidor(porta, fDados);
             fServidor.Iniciar();
 
-            // Read by ConfigurationManager on its first use, which comes after this.
-            string url = "http://127.0.0.1:" + porta + "/";
-            string config = Path.Combine(Pasta, "Testes.config");
-            File.WriteAllText(config, "<configuration><appSettings>" +
-                "<add key='DbArquivo' value='" + Path.Combine(Pasta, "Manifesto.db") + "'/>" +
-                "<add key='UnidadeAtual' value='7'/>" +
-                string.Concat(new[] { "HNF.AN.RecepcaoEvento", "PNF.AN.RecepcaoEvento", "HAN.Distribuicao", "PAN.Distribuicao" }
-                    .Select(chave => "<add key='" + chave + "' value='" + url + "'/>")) +
-                "</appSettings></configuration>");
-            AppDomain.CurrentDomain.SetData("APP_CONFIG_FILE", config);
+            // The application settings, as the host's config gives them. Mono keeps them in
+            // ClientConfigurationSystem's Configuration; System.Web, once a SEFAZ client loads
+            // it, puts its own configuration system in its place, which is undone here.
+            FieldInfo campo = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+            object sistema = campo.GetValue(null);
+            new HAN.Distribuicao.NFeDistribuicaoDFe().Dispose();
+            campo.SetValue(null, sistema);
+            Configuration config = (Configuration)sistema.GetType().GetProperty("Configuration", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(sistema);
+            config.AppSettings.Settings.Add("DbArquivo", Path.Combine(Pasta, "Manifesto.db"));
+            config.AppSettings.Settings.Add("UnidadeAtual", "7");
+            foreach (string chave in new[] { "HNF.AN.RecepcaoEvento", "PNF.AN.RecepcaoEvento", "HAN.Distribuicao", "PAN.Distribuicao" })
+            {
+                config.AppSettings.Settings.Add(chave, "http://127.0.0.1:" + porta + "/");
+            }
 
             Process certmgr = Process.Start(new ProcessStartInfo("certmgr", "-add -c -p teste My " + Path.Combine(fDados, "teste.pfx")) { UseShellExecute = false, RedirectStandardOutput = true });
             certmgr.StandardOutput.ReadToEnd();
@@ -117,7 +123,9 @@ namespace Garlavel.Testes
                         janela.Close();
                         return;
                     }
-                    passos[atendidas.Count - 1](janela);
+                    // Posted, so that a window the step opens is answered by a later tick.
+                    Action<Form> passo = passos[atendidas.Count - 1];
+                    janela.BeginInvoke((Action)(() => passo(janela)));
                 };
                 relogio.Start();
                 acao();
