@@ -28,6 +28,7 @@ namespace Garlavel.Testes
         private static readonly string fDados = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dados");
 
         private readonly Servidor fServidor;
+        private readonly bool fCertificadoAdicionado;
 
         public Ambiente()
         {
@@ -56,6 +57,8 @@ namespace Garlavel.Testes
                 config.AppSettings.Settings.Add(chave, "http://127.0.0.1:" + porta + "/");
             }
 
+            // A certificate the user had already put there stays there after the tests.
+            fCertificadoAdicionado = Certificado.BuscaNome(Titular) == null;
             Process certmgr = Process.Start(new ProcessStartInfo("certmgr", "-add -c -p teste My " + Path.Combine(fDados, "teste.pfx")) { UseShellExecute = false, RedirectStandardOutput = true });
             certmgr.StandardOutput.ReadToEnd();
             certmgr.WaitForExit();
@@ -79,13 +82,13 @@ namespace Garlavel.Testes
         {
             fServidor.Dispose();
 
-            X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-            store.Open(OpenFlags.ReadWrite);
-            foreach (X509Certificate2 certificado in store.Certificates.Cast<X509Certificate2>().Where(item => item.SubjectName.Name == Titular).ToList())
+            if (fCertificadoAdicionado)
             {
-                store.Remove(certificado);
+                X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+                store.Open(OpenFlags.ReadWrite);
+                store.Remove(Certificado.BuscaNome(Titular));
+                store.Close();
             }
-            store.Close();
 
             Directory.Delete(Pasta, true);
         }

@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -75,7 +76,11 @@ namespace Garlavel.Testes
             Manifesto manifesto = fAmbiente.NovoManifesto();
             manifesto.ChaveNFe = Ambiente.ChaveNFe;
             manifesto.Ambiente = 2;
+            // Themes are files beside the database file named in the settings.
+            File.WriteAllText(Path.Combine(fAmbiente.Pasta, "Escuro.tema"), "Fundo=#202020\nTexto=#E0E0E0\n");
+            manifesto.Config.TemaAtual = "Escuro";
             string chave = null, titulo = null;
+            int fundo = 0;
             bool[] habilitada = new bool[4];
 
             using (FormManifestacao form = new FormManifestacao(manifesto))
@@ -84,6 +89,7 @@ namespace Garlavel.Testes
                 {
                     chave = janela.Controls["textoChaveNFe"].Text;
                     titulo = janela.Text;
+                    fundo = janela.Controls["textoJustificativa"].BackColor.ToArgb();
                     ComboBox combo = (ComboBox)janela.Controls["comboEvento"];
                     foreach (int evento in new[] { 3, 0, 1, 2 })
                     {
@@ -99,6 +105,7 @@ namespace Garlavel.Testes
             Assert.Equal(Ambiente.ChaveNFe, chave);
             Assert.Equal("Manifestação de Destinatário - AMBIENTE DE HOMOLOGAÇÃO", titulo);
             Assert.Equal(new[] { false, false, false, true }, habilitada);
+            Assert.Equal(ColorTranslator.FromHtml("#202020").ToArgb(), fundo);
         }
 
         [Fact]
