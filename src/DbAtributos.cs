@@ -81,11 +81,6 @@ namespace Garlavel
 
         public int Tamanho { get; private set; }
 
-        public static bool IsDefined(PropertyInfo p)
-        {
-            return Attribute.IsDefined(p, typeof(DbTamanhoAttribute));
-        }
-
         /// <summary>
         /// Tamanho declarado na propriedade; 0 quando ausente ou sem tamanho.
         /// </summary>

@@ -510,8 +510,6 @@ namespace Garlavel.SchemaXML
     /// <summary>
     /// NF-e batch (enviNFe); only named in type checks.
     /// </summary>
-    [XmlType(Namespace = EspacoNomes.NFe)]
-    [XmlRoot("enviNFe", Namespace = EspacoNomes.NFe, IsNullable = false)]
     public class TEnviNFe
     {
     }
@@ -519,8 +517,6 @@ namespace Garlavel.SchemaXML
     /// <summary>
     /// Answer to an NF-e batch (retEnviNFe); only named in type checks.
     /// </summary>
-    [XmlType(Namespace = EspacoNomes.NFe)]
-    [XmlRoot("retEnviNFe", Namespace = EspacoNomes.NFe, IsNullable = false)]
     public class TRetEnviNFe
     {
     }
@@ -528,8 +524,6 @@ namespace Garlavel.SchemaXML
     /// <summary>
     /// Taxpayer registry query (ConsCad); only named in type checks.
     /// </summary>
-    [XmlType(Namespace = EspacoNomes.NFe)]
-    [XmlRoot("ConsCad", Namespace = EspacoNomes.NFe, IsNullable = false)]
     public class TConsCad
     {
     }
@@ -537,8 +531,6 @@ namespace Garlavel.SchemaXML
     /// <summary>
     /// NF-e status query (consSitNFe); only named in type checks.
     /// </summary>
-    [XmlType(Namespace = EspacoNomes.NFe)]
-    [XmlRoot("consSitNFe", Namespace = EspacoNomes.NFe, IsNullable = false)]
     public class TConsSitNFe
     {
     }
@@ -546,8 +538,6 @@ namespace Garlavel.SchemaXML
     /// <summary>
     /// Number voiding request (inutNFe); only named in type checks.
     /// </summary>
-    [XmlType(Namespace = EspacoNomes.NFe)]
-    [XmlRoot("inutNFe", Namespace = EspacoNomes.NFe, IsNullable = false)]
     public class TInutNFe
     {
     }
