@@ -350,13 +350,7 @@ namespace Garlavel.Sefaz
                 XmlDocument doc = new XmlDocument { PreserveWhitespace = true };
                 doc.LoadXml(evento.OuterXml);
                 XmlElement inf = Filho(doc.DocumentElement, "infEvento");
-                XmlElement assinatura = null;
-                foreach (XmlNode n in doc.DocumentElement.ChildNodes)
-                {
-                    XmlElement e = n as XmlElement;
-                    if (e != null && e.LocalName == "Signature" && e.NamespaceURI == NsDSig)
-                        assinatura = e;
-                }
+                XmlElement assinatura = Filho(doc.DocumentElement, "Signature", NsDSig);
                 if (inf == null || assinatura == null)
                     return false;
                 string id = inf.GetAttribute("Id");
@@ -402,22 +396,14 @@ namespace Garlavel.Sefaz
                 w.WriteAttributeString("versao", "1.01");
                 w.WriteElementString("tpAmb", NsNFe, tpAmb);
                 w.WriteElementString("verAplic", NsNFe, VerAplic);
-                if (nota == null)
+                string nsu = (nota == null ? 0 : nota.Posicao).ToString("D15");
+                w.WriteElementString("cStat", NsNFe, nota == null ? "137" : "138");
+                w.WriteElementString("xMotivo", NsNFe, nota == null ? "Nenhum documento localizado" : "Documento localizado");
+                w.WriteElementString("dhResp", NsNFe, Agora());
+                w.WriteElementString("ultNSU", NsNFe, nsu);
+                w.WriteElementString("maxNSU", NsNFe, maxNSU);
+                if (nota != null)
                 {
-                    w.WriteElementString("cStat", NsNFe, "137");
-                    w.WriteElementString("xMotivo", NsNFe, "Nenhum documento localizado");
-                    w.WriteElementString("dhResp", NsNFe, Agora());
-                    w.WriteElementString("ultNSU", NsNFe, 0.ToString("D15"));
-                    w.WriteElementString("maxNSU", NsNFe, maxNSU);
-                }
-                else
-                {
-                    string nsu = nota.Posicao.ToString("D15");
-                    w.WriteElementString("cStat", NsNFe, "138");
-                    w.WriteElementString("xMotivo", NsNFe, "Documento localizado");
-                    w.WriteElementString("dhResp", NsNFe, Agora());
-                    w.WriteElementString("ultNSU", NsNFe, nsu);
-                    w.WriteElementString("maxNSU", NsNFe, maxNSU);
                     w.WriteStartElement("loteDistDFeInt", NsNFe);
                     w.WriteStartElement("docZip", NsNFe);
                     w.WriteAttributeString("NSU", nsu);
@@ -500,13 +486,13 @@ namespace Garlavel.Sefaz
             return DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz", CultureInfo.InvariantCulture);
         }
 
-        // First child element with this local name in the NF-e namespace.
-        private static XmlElement Filho(XmlElement pai, string nome)
+        // First child element with this local name in the namespace (the NF-e one by default).
+        private static XmlElement Filho(XmlElement pai, string nome, string ns = NsNFe)
         {
             foreach (XmlNode n in pai.ChildNodes)
             {
                 XmlElement e = n as XmlElement;
-                if (e != null && e.LocalName == nome && e.NamespaceURI == NsNFe)
+                if (e != null && e.LocalName == nome && e.NamespaceURI == ns)
                     return e;
             }
             return null;
