@@ -80,7 +80,7 @@ namespace Garlavel
         private static X509Certificate2Collection certificados()
         {
             X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-            store.Open(OpenFlags.ReadOnly | OpenFlags.OpenExistingOnly);
+            store.Open(OpenFlags.ReadOnly);
             try
             {
                 // A copy: closing the store empties the collection it gave.

@@ -33,12 +33,14 @@ namespace Garlavel
         {
             get
             {
-                if (string.IsNullOrEmpty(BasePath) || !Directory.Exists(BasePath))
+                // An empty BasePath (a database file named without a folder) is the current folder.
+                string pasta = BasePath == "" ? "." : BasePath;
+                if (!Directory.Exists(pasta))
                 {
                     return Enumerable.Empty<Tema>();
                 }
 
-                return Directory.GetFiles(BasePath, "*.tema").Select(arquivo => carregaTema(arquivo)).ToList();
+                return Directory.GetFiles(pasta, "*.tema").Select(arquivo => carregaTema(arquivo)).ToList();
             }
         }
 
