@@ -35,7 +35,7 @@ namespace Garlavel
 
         public DbCampo this[string name]
         {
-            get { return fCampos.FirstOrDefault(f => f.Nome == name); }
+            get { return Campos.FirstOrDefault(f => f.Nome == name); }
         }
 
         #region Métodos Privado de Ajuda

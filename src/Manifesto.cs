@@ -245,6 +245,8 @@ namespace Garlavel
                 }
 
             }
+
+            cBase.Dispose();
         }
 
         private string proximoNSU(DbSql cBase)

@@ -767,9 +767,14 @@ namespace Garlavel
             }
             catch(System.Net.Sockets.SocketException ex)
             {
-                // Network exceptions are rethrown so callers can report 5011. Everything else is
-                // wrapped, keeping only the innermost message.
+                // Network exceptions, also those that the reflected call wraps, are rethrown so
+                // callers can report 5011. Everything else is wrapped, keeping only the innermost
+                // message.
                 throw ex;
+            }
+            catch (System.Reflection.TargetInvocationException ex) when (ex.InnerException is System.Net.WebException || ex.InnerException is System.Net.Sockets.SocketException)
+            {
+                throw ex.InnerException;
             }
             catch (System.Net.WebException ex)
             {

@@ -101,6 +101,7 @@ namespace Garlavel.Testes
                 // Text longer than its DbTamanho is cut before it is stored.
                 Assert.Equal(60, nota.xNome.Length);
                 Assert.Equal(60, nota.GetTamanho("XNOME"));
+                Assert.Equal(60, new Tabela_Manif_Notas()["xNome"].Tamanho);
 
                 Tabela_Manif_Notas lida = new Tabela_Manif_Notas();
                 Assert.True(lida.Carregar(db, "NSU = '10'"));
