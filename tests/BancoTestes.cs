@@ -6,7 +6,7 @@ using Xunit;
 namespace Garlavel.Testes
 {
     /// <summary>
-    /// J1 schema update, J6 recording the event, J8 table persistence.
+    /// Schema update, recording the event and table persistence.
     /// </summary>
     [Collection("Ambiente")]
     public class BancoTestes

@@ -7,8 +7,8 @@ using Xunit;
 namespace Garlavel.Testes
 {
     /// <summary>
-    /// J2 licensee CNPJ, J3 manifest without dialog, J4 manifest with dialog, J5 download of the
-    /// NF-e XML, each through Executar as the host calls it.
+    /// Licensee CNPJ, manifest without and with the dialog, and download of the NF-e XML, each
+    /// through Executar as the host calls it.
     /// </summary>
     [Collection("Ambiente")]
     public class ManifestoTestes

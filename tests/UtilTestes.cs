@@ -5,7 +5,7 @@ using Xunit;
 namespace Garlavel.Testes
 {
     /// <summary>
-    /// J7 certificate lookup, and the checks that EnviaManDest and consChNFe make before and
+    /// Certificate lookup, and the checks that EnviaManDest and consChNFe make before and
     /// after they call SEFAZ.
     /// </summary>
     [Collection("Ambiente")]
