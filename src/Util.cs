@@ -170,7 +170,7 @@ namespace Garlavel
                 {
                     oEvento.infEvento.detEvento.xJust = xJust;
                 }
-                oEvento.infEvento.tpAmb = (TAmb)(tipoAmbiente == 1 ? 1 : 2);
+                oEvento.infEvento.tpAmb = tipoAmbiente == 1 ? TAmb.Producao : TAmb.Homologacao;
                 oEvento.infEvento.verEvento = TEventoInfEventoVerEvento.Item100;
                 oEvento.infEvento.tpEvento = tipoEvento;
                 oEnvEvento = (TEnvEvento)XmlClassFactory("TEnvEvento");
@@ -182,7 +182,7 @@ namespace Garlavel
                 oEnvEvento.idLote = GetIdLote('C', int.Parse(chaveNFe.Substring(25, 9)), int.Parse(chaveNFe.Substring(22, 3)));
                 // Characters 20-21 hold the model. Only "55" maps to Item55; any other value is
                 // treated as model 65.
-                fMod = chaveNFe.Substring(20, 2) == "55" ? TMod.Item55 : TMod.Item65; ;
+                fMod = chaveNFe.Substring(20, 2) == "55" ? TMod.Item55 : TMod.Item65;
                 fAmbiente = oEvento.infEvento.tpAmb;
                 // The first two characters become the UF code by a direct int cast. An unknown
                 // code still yields an enum value, which ClientProxyFactory later fails to resolve
@@ -336,7 +336,6 @@ namespace Garlavel
                 ValidaXML vXML = new ValidaXML();
                 if (!vXML.Validar(msgDados, path))
                 {
-                    var erroList = vXML.Erros;
                     cStat = 5505;
                     // On a schema failure the return value is the message itself, not the XML.
                     return msgResultado = "5505 - Erro: XML não atende a especificação do Schema XML";
@@ -357,12 +356,9 @@ namespace Garlavel
                     UTF8Encoding enc = new UTF8Encoding();
                     // [bytes responsáveis pela compatação do GZipStream.]
                     byte[] dados = new byte[4096];
-                    int totalBytes = 0;
                     // [percorrer toda a coleção de documentos zipados retornados]
                     foreach (retDistDFeIntLoteDistDFeIntDocZip docZip in oRetConsManifDest.loteDistDFeInt.docZip)
                     {
-                        // totalBytes counts documents, not bytes, and is not read afterwards.
-                        totalBytes++;
                         // [últimos NSU sempre serão atualizados a cada iteração.]
                         NSUXML = docZip.NSU;
                         schemaXML = docZip.schema;
@@ -378,7 +374,7 @@ namespace Garlavel
                                     // Read returns 0 only at the end of the stream, so this loop
                                     // drains the whole gzip payload through the shared 4096-byte
                                     // buffer.
-                                    countXML = unzip.Read(dados, 0, 4096);
+                                    countXML = unzip.Read(dados, 0, dados.Length);
                                     if (countXML > 0)
                                         msXML.Write(dados, 0, countXML);
                                 }
@@ -424,11 +420,8 @@ namespace Garlavel
         {
             Type oType = this.GetXMLType(stTipo);
             XmlSerializer serializer = new XmlSerializer(oType);
-            // The serializer reads straight from the byte stream; the XmlTextWriter created next
-            // to it is not used for reading.
-            MemoryStream memoray = new MemoryStream(this.StringToUTF8ByteArray(XML));
-            XmlTextWriter xtw = new XmlTextWriter(memoray, Encoding.UTF8);
-            return serializer.Deserialize(memoray);
+            MemoryStream memoryStream = new MemoryStream(this.StringToUTF8ByteArray(XML));
+            return serializer.Deserialize(memoryStream);
         }
 
         private byte[] StringToUTF8ByteArray(string pXmlString)
@@ -469,10 +462,9 @@ namespace Garlavel
             // be loaded and signed as is.
             XmlTextWriter xmlTextWriter = new XmlTextWriter(memoryStream, new UTF8Encoding(false));
             serializer.Serialize(xmlTextWriter, oXML, xn);
-            memoryStream = (MemoryStream)xmlTextWriter.BaseStream;
             byte[] bytes = memoryStream.ToArray();
-            UTF8Encoding ASCII = new UTF8Encoding();
-            return ASCII.GetString(bytes);
+            UTF8Encoding encoding = new UTF8Encoding();
+            return encoding.GetString(bytes);
         }
 
         private string GetIdLote(char tipo, int numero, int serie, int sequencial = 1)
@@ -488,8 +480,7 @@ namespace Garlavel
         private string GetUri(SUris tipo)
         {
             string sUri = null;
-            SUris sUris = tipo;
-            switch (sUris)
+            switch (tipo)
             {
                 case SUris.Autorizacao:
                     sUri = "infNFe";
@@ -548,10 +539,7 @@ namespace Garlavel
                         valueNameSpace = "Garlavel.HNF.AN.RecepcaoEvento.";
                     }
                 }
-                string stNameSpaceCabec = valueNameSpace + "nfeCabecMsg";
-                // This overwrites the line above, so the header type is always
-                // Garlavel.nfeCabecMsg.
-                stNameSpaceCabec = "Garlavel.nfeCabecMsg";
+                string stNameSpaceCabec = "Garlavel.nfeCabecMsg";
                 valueNameSpace += stClasseServico;
                 // The lookup is case-insensitive and returns null instead of throwing; null is
                 // turned into the explicit exception below.
@@ -822,18 +810,14 @@ namespace Garlavel
 
         private TCOrgaoIBGE GetOrgaoIBGE(string codigo)
         {
-            TCOrgaoIBGE ret = TCOrgaoIBGE.Item91;
-            ret = (from name in Enum.GetNames(typeof(TCOrgaoIBGE))
-                   where name.ToUpper().EndsWith(codigo)
-                   select name).Select(item => (TCOrgaoIBGE)Enum.Parse(typeof(TCOrgaoIBGE), item)).FirstOrDefault();
-            return ret;
+            return (from name in Enum.GetNames(typeof(TCOrgaoIBGE))
+                      where name.ToUpper().EndsWith(codigo)
+                      select name).Select(item => (TCOrgaoIBGE)Enum.Parse(typeof(TCOrgaoIBGE), item)).FirstOrDefault();
         }
 
         private TCodUfIBGE GetCodUfIBGE(string codigo)
         {
-            TCodUfIBGE ret = TCodUfIBGE.RioGrandedoSul;
-            ret = (TCodUfIBGE)Convert.ToInt32(codigo);
-            return ret;
+            return (TCodUfIBGE)Convert.ToInt32(codigo);
         }
 
         private string EnviaManDest_Valida_Parametros(string siglaWS, int tipoAmbiente, string nomeCertificado, string versao, out string msgDados, out string msgRetWS,
