@@ -99,34 +99,34 @@ namespace Garlavel
             // Null is handled like empty input: no branch matches and an empty string is returned.
             if (parametros == null) { parametros = string.Empty; }
 
-            string[] separadorParamentros = null;
+            string[] separadorParametros = null;
 
             // Must be tested before the plain ":" branch, since "LicCNPJ:=123" also contains ":"
             // and would split into "LicCNPJ" and "=123". The key is case-insensitive, unknown keys
             // are ignored, and the result is an empty string.
             if (parametros.Contains(":="))      // LicCNPJ:=CnpjEmpresa
             {
-                separadorParamentros = parametros.Split(new string[] { ":=" }, 2, StringSplitOptions.None);
+                separadorParametros = parametros.Split(new string[] { ":=" }, 2, StringSplitOptions.None);
 
-                switch (separadorParamentros[0].ToUpper())
+                switch (separadorParametros[0].ToUpper())
                 {
-                    case "LICCNPJ": this.LicCNPJ = separadorParamentros[1]; break;
+                    case "LICCNPJ": this.LicCNPJ = separadorParametros[1]; break;
                 }
 
             }
             else if (parametros.Trim().ToUpper().EndsWith(".GET"))
             {
-                separadorParamentros = parametros.Split(new char[] { '.' });
+                separadorParametros = parametros.Split(new char[] { '.' });
 
             }
             else if (parametros.Contains(":"))      // Function:Parametros
             {
-                separadorParamentros = parametros.Split(new string[] { ":" }, 2, StringSplitOptions.None);
+                separadorParametros = parametros.Split(new string[] { ":" }, 2, StringSplitOptions.None);
                 // Values are split on commas, so commas inside the certificate or justification
                 // have to arrive as '#'; Manifestar turns them back into commas.
-                string[] valoresSeparados = separadorParamentros[1].Split(',');
+                string[] valoresSeparados = separadorParametros[1].Split(',');
 
-                switch (separadorParamentros[0].ToUpper())
+                switch (separadorParametros[0].ToUpper())
                 {
 
                     //  #Manifestar:Ambiente,Evento,Justificativa,Certificado,ChaveNFe,MostrarTela(TRUE/FALSE),DownloadXml(TRUE/FALSE)
@@ -257,17 +257,17 @@ namespace Garlavel
             // returns "42".
             string sSql = "SELECT MAX(" + cBase.Con_Val("NSU") + ") + 1 as Total  From Tabela_Manif_Notas Where len(NSU) <= 6";
 
-            object resut = cBase.ExecuteScalar(sSql);
+            object resultado = cBase.ExecuteScalar(sSql);
 
-            if (resut == null || resut == DBNull.Value || resut.ToString() == "")
+            if (resultado == null || resultado == DBNull.Value || resultado.ToString() == "")
             {
 
                 // With an empty table, numbering starts at "1".
-                resut = "1";
+                resultado = "1";
 
             }
 
-            return resut.ToString();
+            return resultado.ToString();
 
         }
 
